@@ -176,7 +176,7 @@ namespace BelmeVel
 
         // обработчик внешнего события
         [UnmanagedFunctionPointer(CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
-        delegate void RunExternalEvent(
+        public delegate void RunExternalEvent(
                 [MarshalAs(UnmanagedType.LPWStr)] String wszSource,
                 [MarshalAs(UnmanagedType.LPWStr)] String wszMessage,
                 [MarshalAs(UnmanagedType.LPWStr)] String wszData);
@@ -493,6 +493,9 @@ namespace BelmeVel
             // The reply replaces the caller's object, so only values present in the reply, or the
             // class defaults, survive.
             Rezult = (RezultCommand)rs.ReadObject(Stream);
+            // Ответ закрывается, иначе занятое соединение не вернется в пул и третий запрос
+            // к серверу ждет до истечения таймаута.
+            webResponse.Close();
 
             // Run and NotRun mean the server accepted the command but has no final answer yet.
             // Every other ExecuteStatus value is returned to the caller as it is.
@@ -693,6 +696,7 @@ namespace BelmeVel
                 TableParameters.PlaceSettle = RezultDataKKT.Info.PlaceSettle.Replace("\0", "");
                 TableParameters.TaxVariant = RezultDataKKT.Info.TaxVariant;
                 TableParameters.OfflineMode = RezultDataKKT.Info.OfflineMode;
+                TableParameters.DataEncryption = RezultDataKKT.Info.EncryptionMode;
                 TableParameters.ServiceSign = RezultDataKKT.Info.ServiceMode;
                 TableParameters.SaleExcisableGoods = RezultDataKKT.Info.SaleExcisableGoods;
                 TableParameters.SignOfGambling = RezultDataKKT.Info.SignOfGambling;
@@ -2100,7 +2104,7 @@ namespace BelmeVel
             }
             LastError = Rezult.Error;
 
-            return CreateRetunParams(true, DeviceID, LabelsTable, PackageStatus);
+            return CreateRetunParams(false, DeviceID, LabelsTable, PackageStatus);
         }
 
         #endregion
@@ -2195,7 +2199,7 @@ namespace BelmeVel
             }
             LastError = Rezult.Error;
 
-            return CreateRetunParams(true, DeviceID, GoodsTable, PackageStatus);
+            return CreateRetunParams(false, DeviceID, GoodsTable, PackageStatus);
         }
 
         public object[] DownloadTable(string DeviceID, string DownloadTable)
@@ -2220,7 +2224,7 @@ namespace BelmeVel
             }
             LastError = Rezult.Error;
 
-            return CreateRetunParams(true, DeviceID, DownloadTable);
+            return CreateRetunParams(false, DeviceID, DownloadTable);
         }
 
         // Очистить таблицу
@@ -2241,7 +2245,7 @@ namespace BelmeVel
             }
             LastError = Rezult.Error;
 
-            return CreateRetunParams(true, DeviceID);
+            return CreateRetunParams(false, DeviceID);
         }
 
         #endregion
@@ -2275,7 +2279,7 @@ namespace BelmeVel
             }
             LastError = Rezult.Error;
 
-            return CreateRetunParams(true, DeviceID, CardNumber, Amount, ReceiptNumber, RRNCode, AuthorizationCode, Slip);
+            return CreateRetunParams(false, DeviceID, CardNumber, Amount, ReceiptNumber, RRNCode, AuthorizationCode, Slip);
         }
 
         public object[] ReturnPaymentByPaymentCard(string DeviceID, string CardNumber, double Amount, string ReceiptNumber, string RRNCode, string AuthorizationCode, string Slip)
@@ -2306,7 +2310,7 @@ namespace BelmeVel
             }
             LastError = Rezult.Error;
 
-            return CreateRetunParams(true, DeviceID, CardNumber, Amount, ReceiptNumber, RRNCode, AuthorizationCode, Slip);
+            return CreateRetunParams(false, DeviceID, CardNumber, Amount, ReceiptNumber, RRNCode, AuthorizationCode, Slip);
         }
 
         public object[] CancelPaymentByPaymentCard(string DeviceID, string CardNumber, double Amount, string ReceiptNumber, string RRNCode, string AuthorizationCode, string Slip)
@@ -2337,7 +2341,7 @@ namespace BelmeVel
             }
             LastError = Rezult.Error;
 
-            return CreateRetunParams(true, DeviceID, CardNumber, Amount, ReceiptNumber, RRNCode, AuthorizationCode, Slip);
+            return CreateRetunParams(false, DeviceID, CardNumber, Amount, ReceiptNumber, RRNCode, AuthorizationCode, Slip);
         }
 
         public object[] AuthorisationByPaymentCard(string DeviceID, string CardNumber, double Amount, string ReceiptNumber, string RRNCode, string AuthorizationCode, string Slip)
@@ -2366,7 +2370,7 @@ namespace BelmeVel
             }
             LastError = Rezult.Error;
 
-            return CreateRetunParams(true, DeviceID, CardNumber, Amount, ReceiptNumber, RRNCode, AuthorizationCode, Slip);
+            return CreateRetunParams(false, DeviceID, CardNumber, Amount, ReceiptNumber, RRNCode, AuthorizationCode, Slip);
         }
 
         public object[] AuthConfirmationByPaymentCard(string DeviceID, string CardNumber, double Amount, string ReceiptNumber, string RRNCode, string AuthorizationCode, string Slip)
@@ -2397,7 +2401,7 @@ namespace BelmeVel
             }
             LastError = Rezult.Error;
 
-            return CreateRetunParams(true, DeviceID, CardNumber, Amount, ReceiptNumber, RRNCode, AuthorizationCode, Slip);
+            return CreateRetunParams(false, DeviceID, CardNumber, Amount, ReceiptNumber, RRNCode, AuthorizationCode, Slip);
         }
 
         public object[] CancelAuthorisationByPaymentCard(string DeviceID, string CardNumber, double Amount, string ReceiptNumber, string RRNCode, string AuthorizationCode, string Slip)
@@ -2426,7 +2430,7 @@ namespace BelmeVel
             }
             LastError = Rezult.Error;
 
-            return CreateRetunParams(true, DeviceID, CardNumber, Amount, ReceiptNumber, RRNCode, AuthorizationCode, Slip);
+            return CreateRetunParams(false, DeviceID, CardNumber, Amount, ReceiptNumber, RRNCode, AuthorizationCode, Slip);
         }
 
 
@@ -2447,7 +2451,7 @@ namespace BelmeVel
             }
             LastError = Rezult.Error;
 
-            return CreateRetunParams(true, DeviceID);
+            return CreateRetunParams(false, DeviceID);
         }
 
         public object[] Settlement(string DeviceID, string Slip)
@@ -2469,7 +2473,7 @@ namespace BelmeVel
             }
             LastError = Rezult.Error;
 
-            return CreateRetunParams(true, DeviceID, Slip);
+            return CreateRetunParams(false, DeviceID, Slip);
         }
 
         /// <summary>
@@ -2490,7 +2494,7 @@ namespace BelmeVel
             }
             LastError = Rezult.Error;
 
-            return CreateRetunParams(true);
+            return CreateRetunParams(false);
         }
         #endregion
 
@@ -2516,7 +2520,7 @@ namespace BelmeVel
             }
             LastError = Rezult.Error;
 
-            return CreateRetunParams(true, DeviceID, TareWeight);
+            return CreateRetunParams(false, DeviceID, TareWeight);
         }
 
         // Вернуть вес
@@ -2539,7 +2543,7 @@ namespace BelmeVel
             }
             LastError = Rezult.Error;
 
-            return CreateRetunParams(true, DeviceID, Weight);
+            return CreateRetunParams(false, DeviceID, Weight);
         }
         #endregion
 
@@ -2565,7 +2569,7 @@ namespace BelmeVel
             }
             LastError = Rezult.Error;
 
-            return CreateRetunParams(true, DeviceID, GoodsTable, PackageStatus);
+            return CreateRetunParams(false, DeviceID, GoodsTable, PackageStatus);
         }
 
         // Очистить таблицу
@@ -2586,7 +2590,7 @@ namespace BelmeVel
             }
             LastError = Rezult.Error;
 
-            return CreateRetunParams(true, DeviceID);
+            return CreateRetunParams(false, DeviceID);
         }
 
         #endregion
@@ -2647,7 +2651,7 @@ namespace BelmeVel
             [XmlAttribute] public bool SaleExcisableGoods;
             [XmlAttribute] public bool SignOfGambling;
             [XmlAttribute] public bool SignOfLottery;
-            [XmlAttribute] public bool BSOSing;
+            [XmlAttribute("BSOSign")] public bool BSOSing;
             [XmlAttribute] public bool CalcOnlineSign;
             [XmlAttribute] public bool PrinterAutomatic;
             [XmlAttribute] public bool AutomaticMode;
