@@ -247,7 +247,7 @@ namespace BelmeVel.Tests
             Assert.True(Driver.CloseDocument(DeviceID));
             Assert.True(Driver.OpenCashDrawer(DeviceID));
             Assert.Equal(48d, Driver.GetLineLength(DeviceID, 0)[2]);
-            Assert.EndsWith("Талон 7\nШтрихкод QR: 7\n----- устройство 15 -----\nДенежный ящик открыт\n", Server.Out.ToString());
+            Assert.EndsWith("Талон 7\nШтрихкод QR: 7\n----- устройство 15 -----\nДенежный ящик открыт\n", Server.Printed(15));
         }
 
         [Fact]

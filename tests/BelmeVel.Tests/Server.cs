@@ -64,7 +64,8 @@ namespace BelmeVel.Tests
         {
             string Text;
             lock (Out) Text = Out.ToString();
-            return string.Join("", Text.Split(new[] { "----- устройство " }, StringSplitOptions.None).Where(Block => Block.StartsWith(NumDevice + " -----")));
+            return string.Concat(Text.Split(new[] { "----- устройство " }, StringSplitOptions.None)
+                .Where(Block => Block.StartsWith(NumDevice + " -----")).Select(Block => "----- устройство " + Block));
         }
 
         public static string Error(Native Driver)
