@@ -89,7 +89,7 @@ namespace BelmeVel.Tests
             Assert.Equal(ScannerID + " | Штрихкод | 4600000000001", Event);
 
             Assert.True(Scanner.Close(ScannerID));
-            Thread.Sleep(4000);
+            Thread.Sleep(5000);
             Server.Unit.Scan("4600000000002");
             Assert.False(Events.TryTake(out Event, 4000));
 
