@@ -2651,7 +2651,7 @@ namespace BelmeVel
             [XmlAttribute] public bool SaleExcisableGoods;
             [XmlAttribute] public bool SignOfGambling;
             [XmlAttribute] public bool SignOfLottery;
-            [XmlAttribute("BSOSign")] public bool BSOSing;
+            [XmlAttribute] public bool BSOSing;
             [XmlAttribute] public bool CalcOnlineSign;
             [XmlAttribute] public bool PrinterAutomatic;
             [XmlAttribute] public bool AutomaticMode;

@@ -47,7 +47,7 @@ namespace BelmeVel.Tests
 
         // A register registered with these data and a shift opened on it
         public const string Registration = "<Parameters CashierName=\"Иванов\" KKTNumber=\"0000000001012345\" OrganizationName=\"ООО Ромашка\" VATIN=\"7700000000\" "
-            + "FNSWebSite=\"www.nalog.gov.ru\" OFDOrganizationName=\"ОФД\" BSOSign=\"true\" DataEncryption=\"true\" TaxVariant=\"0\" />";
+            + "FNSWebSite=\"www.nalog.gov.ru\" OFDOrganizationName=\"ОФД\" BSOSing=\"true\" DataEncryption=\"true\" TaxVariant=\"0\" />";
         public const string Cashier = "<InputParameters><Parameters CashierName=\"Иванов\" /></InputParameters>";
 
         public Native Register(int NumDevice, out string DeviceID)
