@@ -534,8 +534,9 @@ namespace BelmeVel
                         if ((RezultGetRezult.Status == ExecuteStatus.Run) || (RezultGetRezult.Status == ExecuteStatus.NotRun)) continue;
                         // On a final status the wrapper's inner result replaces the outer one. The
                         // caller then reads Error and the other data from the server's answer to
-                        // the original command.
-                        Rezult = RezultGetRezult.Rezult;
+                        // the original command. A poll that failed, or a reply without an inner
+                        // result, hands the wrapper's Error on instead.
+                        if (RezultGetRezult.Rezult == null) Rezult.Error = RezultGetRezult.Error; else Rezult = RezultGetRezult.Rezult;
 
                         break;
                     }
@@ -546,7 +547,7 @@ namespace BelmeVel
 
                         if ((RezultGetRezult.Status == ExecuteStatus.Run) || (RezultGetRezult.Status == ExecuteStatus.NotRun)) continue;
 
-                        Rezult = RezultGetRezult.Rezult;
+                        if (RezultGetRezult.Rezult == null) Rezult.Error = RezultGetRezult.Error; else Rezult = RezultGetRezult.Rezult;
 
                         break;
                     }
@@ -556,7 +557,7 @@ namespace BelmeVel
                         RezultGetRezult = (RezultCommandGetRezultLibra)HttpRequest(GetRezultCommand, RezultGetRezult);
 
                         if ((RezultGetRezult.Status == ExecuteStatus.Run) || (RezultGetRezult.Status == ExecuteStatus.NotRun)) continue;
-                        Rezult = RezultGetRezult.Rezult;
+                        if (RezultGetRezult.Rezult == null) Rezult.Error = RezultGetRezult.Error; else Rezult = RezultGetRezult.Rezult;
 
                         break;
                     }
@@ -566,7 +567,7 @@ namespace BelmeVel
                         RezultGetRezult = (RezultCommandGetRezultProcessing)HttpRequest(GetRezultCommand, RezultGetRezult);
 
                         if ((RezultGetRezult.Status == ExecuteStatus.Run) || (RezultGetRezult.Status == ExecuteStatus.NotRun)) continue;
-                        Rezult = RezultGetRezult.Rezult;
+                        if (RezultGetRezult.Rezult == null) Rezult.Error = RezultGetRezult.Error; else Rezult = RezultGetRezult.Rezult;
 
                         break;
                     }
@@ -576,7 +577,7 @@ namespace BelmeVel
                         RezultGetRezult = (RezultCommandGetRezultBarCode)HttpRequest(GetRezultCommand, RezultGetRezult);
 
                         if ((RezultGetRezult.Status == ExecuteStatus.Run) || (RezultGetRezult.Status == ExecuteStatus.NotRun)) continue;
-                        Rezult = RezultGetRezult.Rezult;
+                        if (RezultGetRezult.Rezult == null) Rezult.Error = RezultGetRezult.Error; else Rezult = RezultGetRezult.Rezult;
 
                         break;
                     }
@@ -586,7 +587,7 @@ namespace BelmeVel
                         RezultGetRezult = (RezultCommandGetRezultTSD)HttpRequest(GetRezultCommand, RezultGetRezult);
 
                         if ((RezultGetRezult.Status == ExecuteStatus.Run) || (RezultGetRezult.Status == ExecuteStatus.NotRun)) continue;
-                        Rezult = RezultGetRezult.Rezult;
+                        if (RezultGetRezult.Rezult == null) Rezult.Error = RezultGetRezult.Error; else Rezult = RezultGetRezult.Rezult;
 
                         break;
                     }
@@ -1499,7 +1500,7 @@ namespace BelmeVel
             var xml = new XmlSerializer(TypeData, new XmlRootAttribute(RootAttribute));
 
             var stream = new System.IO.MemoryStream();
-            var XMLWriter = new XmlTextWriter(stream, System.Text.Encoding.UTF8);
+            var XMLWriter = new XmlTextWriter(stream, new System.Text.UTF8Encoding(false));
 
             xml.Serialize(XMLWriter, Data);
             XMLWriter.Flush();
@@ -1721,12 +1722,11 @@ namespace BelmeVel
                     {
                         FiealdInfo.SetValue(Rez, 0m);
                     }
-                    else FiealdInfo.SetValue(Rez, decimal.Parse(Attribute.Value.Replace('.', ',')));
+                    else FiealdInfo.SetValue(Rez, decimal.Parse(Attribute.Value.Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture));
                 }
                 else if (FiealdInfo.FieldType == typeof(DateTime))
                 {
-                    // Dates get the same '.'-to-',' change and are parsed with the current
-                    // culture.
+                    // Dates get a '.'-to-',' change and are parsed with the current culture.
                     FiealdInfo.SetValue(Rez, DateTime.Parse(Attribute.Value.Replace('.', ',')));
                 }
                 else FiealdInfo.SetValue(Rez, Attribute.Value);

@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using Xunit;
 
 namespace BelmeVel.Tests
@@ -20,7 +21,7 @@ namespace BelmeVel.Tests
         }
 
         [Fact]
-        public void PaymentIsReturnedUpToItsAmount()
+        public async Task PaymentIsReturnedUpToItsAmount()
         {
             string DeviceID;
             var Driver = Terminal(1, out DeviceID);
@@ -34,6 +35,16 @@ namespace BelmeVel.Tests
             Assert.Equal(true, Driver.ReturnPaymentByPaymentCard(DeviceID, "", 30, "", RRNCode, "", "")[0]);
             Assert.Equal(false, Driver.CancelPaymentByPaymentCard(DeviceID, "", 80, "", RRNCode, "", "")[0]);
             Assert.Equal("Сумма больше остатка операции: 70", Server.Error(Driver));
+
+            // The server stops while the payment waits for its outcome: the failed poll gives false and its error
+            var Stopping = new Server();
+            var Stopped = Stopping.Driver("ЭквайринговыйТерминал", 1);
+            var StoppedID = Server.Open(Stopped);
+            var Payment = Task.Run(() => Stopped.PayByPaymentCard(StoppedID, "", 100, "", "", "", ""));
+            await Task.Delay(1000);
+            Stopping.Dispose();
+            Assert.Equal(false, (await Payment)[0]);
+            Assert.Contains("ConnectFailure", Server.Error(Stopped));
         }
 
         [Fact]

@@ -1,5 +1,7 @@
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Xml;
 using Xunit;
 
@@ -18,7 +20,7 @@ namespace BelmeVel.Tests
         static XmlElement Xml(object Text)
         {
             var Document = new XmlDocument();
-            Document.LoadXml(((string)Text).TrimStart('\uFEFF'));
+            Document.LoadXml((string)Text);
             return (XmlElement)Document.DocumentElement.SelectSingleNode("descendant-or-self::*[@*]");
         }
 
@@ -107,6 +109,13 @@ namespace BelmeVel.Tests
             Assert.Equal("https://www.nalog.gov.ru/?", Result[7]);
             Assert.Contains("Молоко, 1.5 × 66.67 = 90, НДС 20", Printed);
             Assert.Contains("Спасибо\nШтрихкод EAN13: 4600000000001\nИТОГ: 90\nНАЛИЧНЫМИ: 100\nСДАЧА: 10", Printed);
+
+            // Amounts read the same where the culture's decimal separator is the point
+            var Culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+            try { Assert.Equal(true, ProcessCheck(Driver, DeviceID, Check("PaymentType=\"1\"", Milk, "Cash=\"90.5\""))[0]); }
+            finally { Thread.CurrentThread.CurrentCulture = Culture; }
+            Assert.Contains("Молоко, 1.5 × 66.67 = 90, НДС 20\nИТОГ: 90\nНАЛИЧНЫМИ: 90.5\nСДАЧА: 0.5", Server.Printed(4));
         }
 
         [Fact]
