@@ -1443,7 +1443,7 @@ namespace BelmeVel
 
             if (Rezult.Error == "")
             {
-                var ЗаполнитьОТекущемСостоянииРасчетовВОфд = new tOutputParameters();
+                var OutputParameters = new tOutputParameters();
 
                 Command = new DataCommand();
 
@@ -1455,15 +1455,15 @@ namespace BelmeVel
 
                 if (RezultKKT.Error == "")
                 {
-                    ЗаполнитьОТекущемСостоянииРасчетовВОфд.Parameters.BacklogDocumentsCounter = (uint)RezultKKT.Info.OFD_NumErrorDoc;
-                    ЗаполнитьОТекущемСостоянииРасчетовВОфд.Parameters.BacklogDocumentFirstDateTime = RezultKKT.Info.OFD_DateErrorDoc;
-                    ЗаполнитьОТекущемСостоянииРасчетовВОфд.Parameters.UrgentReplacementFN = (RezultKKT.Info.FN_DateEnd.AddDays(-5) <= DateTime.Now);
-                    ЗаполнитьОТекущемСостоянииРасчетовВОфд.Parameters.MemoryOverflowFN = RezultKKT.Info.FN_MemOverflowl;
+                    OutputParameters.Parameters.BacklogDocumentsCounter = (uint)RezultKKT.Info.OFD_NumErrorDoc;
+                    OutputParameters.Parameters.BacklogDocumentFirstDateTime = RezultKKT.Info.OFD_DateErrorDoc;
+                    OutputParameters.Parameters.UrgentReplacementFN = (RezultKKT.Info.FN_DateEnd.AddDays(-5) <= DateTime.Now);
+                    OutputParameters.Parameters.MemoryOverflowFN = RezultKKT.Info.FN_MemOverflowl;
                 }
-                ЗаполнитьОТекущемСостоянииРасчетовВОфд.Parameters.ResourcesExhaustionFN = false;
-                ЗаполнитьОТекущемСостоянииРасчетовВОфд.Parameters.OFDtimeout = false;
+                OutputParameters.Parameters.ResourcesExhaustionFN = false;
+                OutputParameters.Parameters.OFDtimeout = false;
 
-                ParametersOt = GetXML(ЗаполнитьОТекущемСостоянииРасчетовВОфд, typeof(tOutputParameters), "OutputParameters");
+                ParametersOt = GetXML(OutputParameters, typeof(tOutputParameters), "OutputParameters");
 
                 return CreateRetunParams(true, DeviceID, "", ParametersOt);
             }
