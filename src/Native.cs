@@ -1691,45 +1691,45 @@ namespace BelmeVel
             // case-sensitive. Attributes with no matching field are skipped.
             foreach (XmlAttribute Attribute in RootNode.Attributes)
             {
-                var FiealdInfo = Rez.GetType().GetField(Attribute.Name);
-                if (FiealdInfo == null) continue;
+                var FieldInfo = Rez.GetType().GetField(Attribute.Name);
+                if (FieldInfo == null) continue;
 
-                if (FiealdInfo.FieldType == typeof(int) || FiealdInfo.FieldType == typeof(int?))
+                if (FieldInfo.FieldType == typeof(int) || FieldInfo.FieldType == typeof(int?))
                 {
                     if (Attribute.Value == "")
                     {
                         // An empty attribute sets a plain int to 0. A nullable int that is still
                         // null stays null, so "absent" and "empty" give the same result there.
-                        if (FiealdInfo.GetValue(Rez) != null) FiealdInfo.SetValue(Rez, 0);
+                        if (FieldInfo.GetValue(Rez) != null) FieldInfo.SetValue(Rez, 0);
                     }
-                    else FiealdInfo.SetValue(Rez, int.Parse(Attribute.Value));
+                    else FieldInfo.SetValue(Rez, int.Parse(Attribute.Value));
                 }
-                else if (FiealdInfo.FieldType == typeof(uint) || FiealdInfo.FieldType == typeof(uint?))
+                else if (FieldInfo.FieldType == typeof(uint) || FieldInfo.FieldType == typeof(uint?))
                 {
                     if (Attribute.Value == "")
                     {
-                        if (FiealdInfo.GetValue(Rez) != null) FiealdInfo.SetValue(Rez, 0u);
+                        if (FieldInfo.GetValue(Rez) != null) FieldInfo.SetValue(Rez, 0u);
                     }
-                    else FiealdInfo.SetValue(Rez, uint.Parse(Attribute.Value));
+                    else FieldInfo.SetValue(Rez, uint.Parse(Attribute.Value));
                 }
-                else if (FiealdInfo.FieldType == typeof(decimal) || FiealdInfo.FieldType == typeof(decimal?))
+                else if (FieldInfo.FieldType == typeof(decimal) || FieldInfo.FieldType == typeof(decimal?))
                 {
                     // "none" is stored as -1, an empty value as 0, and anything else is parsed as
                     // a decimal.
                     if (Attribute.Value == "none")
-                        FiealdInfo.SetValue(Rez, -1m);
+                        FieldInfo.SetValue(Rez, -1m);
                     else if (Attribute.Value == "")
                     {
-                        FiealdInfo.SetValue(Rez, 0m);
+                        FieldInfo.SetValue(Rez, 0m);
                     }
-                    else FiealdInfo.SetValue(Rez, decimal.Parse(Attribute.Value.Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture));
+                    else FieldInfo.SetValue(Rez, decimal.Parse(Attribute.Value.Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture));
                 }
-                else if (FiealdInfo.FieldType == typeof(DateTime))
+                else if (FieldInfo.FieldType == typeof(DateTime))
                 {
                     // Dates get a '.'-to-',' change and are parsed with the current culture.
-                    FiealdInfo.SetValue(Rez, DateTime.Parse(Attribute.Value.Replace('.', ',')));
+                    FieldInfo.SetValue(Rez, DateTime.Parse(Attribute.Value.Replace('.', ',')));
                 }
-                else FiealdInfo.SetValue(Rez, Attribute.Value);
+                else FieldInfo.SetValue(Rez, Attribute.Value);
             }
         }
 
