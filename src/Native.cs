@@ -774,7 +774,7 @@ namespace BelmeVel
             Command.RegKkmOfd.ServiceMode = TableParameter.ServiceSign;
             Command.RegKkmOfd.SaleExcisableGoods = TableParameter.SaleExcisableGoods;
             Command.RegKkmOfd.SignOfGambling = TableParameter.SignOfGambling;
-            Command.RegKkmOfd.SignOfLottery = TableParameter.SignOfLottery; ;
+            Command.RegKkmOfd.SignOfLottery = TableParameter.SignOfLottery;
             Command.RegKkmOfd.SignOfAgent = TableParameter.SignOfAgent;
             Command.RegKkmOfd.BSOMode = TableParameter.BSOSing;
             Command.RegKkmOfd.InternetMode = TableParameter.CalcOnlineSign;
@@ -1001,7 +1001,7 @@ namespace BelmeVel
                             Register.Tax = 20;
                             break;
                         case "120":
-                            Register.Tax = 120; ;
+                            Register.Tax = 120;
                             break;
                     }
 
@@ -1212,7 +1212,7 @@ namespace BelmeVel
                     Command.TypeCheck = 12;
                     break;
                 case 4:
-                    Command.TypeCheck = 13; ;
+                    Command.TypeCheck = 13;
                     break;
             }
 
